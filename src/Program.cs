@@ -52,7 +52,7 @@ namespace SteamWebProxy
                     }
                     return 0;
                 }
-                string sid = WindowsIdentity.GetCurrent().User.Value;
+                string sid; try { sid = WindowsIdentity.GetCurrent().User.Value; } catch (NotImplementedException) { sid = Environment.UserName; }
                 // The mutex name carries the user's SID, which keeps the tool single-instance per
                 // user without blocking other sessions.
                 bool created; using (Mutex mutex = new Mutex(true, @"Local\SteamWebProxy.UI." + sid, out created))
