@@ -22,10 +22,9 @@ namespace SteamWebProxy
         readonly Label status = new Label { Text = "代理未启用。", Location = new Point(12, 110), Width = 300 };
         readonly NotifyIcon tray = new NotifyIcon { Text = "Steam 网页代理", Icon = SystemIcons.Application, Visible = true };
         readonly Settings settings = Core.LoadSettings();
-        readonly bool activate; Relay relay; bool exiting;
+        Relay relay; bool exiting;
         public MainForm(bool activate)
         {
-            this.activate = activate;
             Text = "Steam 网页代理"; ClientSize = new Size(322, 136); FormBorderStyle = FormBorderStyle.FixedSingle; MaximizeBox = false;
             protocol.Items.AddRange(new object[] { "HTTP", "SOCKS" }); protocol.SelectedItem = settings.Protocol == "HTTP" ? "HTTP" : "SOCKS"; port.Value = settings.SelectedPort;
             // Each protocol keeps its own port, so switching shows the port saved for the one chosen.
@@ -38,7 +37,7 @@ namespace SteamWebProxy
             Controls.AddRange(new Control[] { protocol, port, toggle, offline, online, automatic, check, status });
             tray.ContextMenu = new ContextMenu(new[] { new MenuItem("打开", (s, e) => Open()), new MenuItem("退出", (s, e) => Exit()) });
             tray.DoubleClick += (s, e) => Open();
-            Load += (s, e) => { if (activate) Attempt(Enable); if (Updates.Automatic()) CheckUpdates(true); };
+            Load += (s, e) => { if (activate) Attempt(Enable); if (automatic.Checked) CheckUpdates(true); };
         }
         void Open() { Show(); WindowState = FormWindowState.Normal; Activate(); }
         protected override void OnFormClosing(FormClosingEventArgs e)
@@ -50,8 +49,9 @@ namespace SteamWebProxy
         bool Attempt(Action action)
         {
             try { action(); return true; }
-            catch (Exception ex) { Core.Log(ex.ToString()); status.Text = ex.Message; MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); return false; }
+            catch (Exception ex) { Core.Log(ex.ToString()); Fail(ex.Message); return false; }
         }
+        void Fail(string message) { status.Text = message; MessageBox.Show(this, message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); }
         void Enable()
         {
             Core.WriteJson(Path.Combine(Core.DataRoot, "settings.json"), settings);
@@ -87,7 +87,7 @@ namespace SteamWebProxy
                 using (var dialog = new OpenFileDialog { Title = "请选择 steam.exe", Filter = "steam.exe|steam.exe" }) { if (dialog.ShowDialog(this) != DialogResult.OK) return; exe = dialog.FileName; }
             status.Text = "正在重启 Steam…";
             try { await Task.Run(() => { SteamOffline.Shutdown(exe); SteamOffline.Launch(exe, offline); }); status.Text = offline ? "Steam 已离线启动。" : "Steam 已在线启动。"; }
-            catch (Exception ex) { status.Text = ex.Message; MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); }
+            catch (Exception ex) { Fail(ex.Message); }
         }
         async void CheckUpdates(bool quiet)
         {
@@ -101,7 +101,7 @@ namespace SteamWebProxy
                 Process.Start(file);
                 Exit();
             }
-            catch (Exception ex) { Core.Log(ex.ToString()); if (!quiet) { status.Text = ex.Message; MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); } }
+            catch (Exception ex) { Core.Log(ex.ToString()); if (!quiet) Fail(ex.Message); }
         }
     }
 }

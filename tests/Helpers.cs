@@ -16,6 +16,8 @@ namespace SteamWebProxy.Tests
         // Mono reads LocalApplicationData from XDG_DATA_HOME, and the child runs of the program inherit it.
         static Isolated() { Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "swp-tests-" + Guid.NewGuid().ToString("N"))).FullName); }
         protected static readonly string Here = AppDomain.CurrentDomain.BaseDirectory;
+        protected static readonly string Program = Path.Combine(Here, "SteamWebProxy.exe");
+        protected static string NewFolder() { return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName; }
         protected static int FreePort() { var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start(); int port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop(); return port; }
         protected static Process Start(string exe, string arguments, int listens = 0)
         {

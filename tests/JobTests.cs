@@ -12,12 +12,12 @@ namespace SteamWebProxy.Tests
 {
     public class JobTests : Isolated
     {
-        static readonly string Program = Path.Combine(Here, "SteamWebProxy.exe"), ProxiFyre = Path.Combine(Here, "ProxiFyre", "ProxiFyre.exe");
+        static readonly string ProxiFyre = Path.Combine(Here, "ProxiFyre", "ProxiFyre.exe");
 
         [Theory, InlineData("HTTP"), InlineData("SOCKS")]
         public void RelayReachesTlsSiteThroughUpstreamProxy(string protocol)
         {
-            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName, conf = Path.Combine(folder, "tinyproxy.conf");
+            string folder = NewFolder(), conf = Path.Combine(folder, "tinyproxy.conf");
             int site = FreePort(), upstream = FreePort();
             Assert.Equal(0, Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=localhost -keyout " + folder + "/key.pem -out " + folder + "/cert.pem"));
             File.WriteAllText(conf, "Port " + upstream + "\nListen 127.0.0.1\nAllow 127.0.0.1\n");
@@ -38,7 +38,7 @@ namespace SteamWebProxy.Tests
         [Fact]
         public void VerifyWritesFailureWhenRelayOrUpstreamIsMissing()
         {
-            string output = Path.GetTempFileName(), alone = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            string output = Path.GetTempFileName(), alone = NewFolder();
             Assert.Equal(1, Run(Program, "--verify " + output + " HTTP " + FreePort()));
             Assert.Contains("\"ok\":false", File.ReadAllText(output));
             File.Copy(Program, Path.Combine(alone, "SteamWebProxy.exe"));

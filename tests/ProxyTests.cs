@@ -34,8 +34,8 @@ namespace SteamWebProxy.Tests
         [Fact]
         public void LaunchRestartsTheStandInInTheChosenMode()
         {
-            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "config")).Parent.FullName, exe = Path.Combine(folder, "steam.exe"), users = Path.Combine(folder, "config", "loginusers.vdf");
-            File.Copy(Path.Combine(Here, "steam", "steam.exe"), exe); File.WriteAllText(users, Users);
+            string folder = NewFolder(), exe = Path.Combine(folder, "steam.exe"), users = Path.Combine(folder, "config", "loginusers.vdf");
+            Directory.CreateDirectory(Path.Combine(folder, "config")); File.Copy(Path.Combine(Here, "steam", "steam.exe"), exe); File.WriteAllText(users, Users);
             Process.Start(exe).Dispose();
             Thread.Sleep(500);
             Assert.Throws<Exception>(() => SteamOffline.Launch(exe, true));
@@ -52,7 +52,6 @@ namespace SteamWebProxy.Tests
 
     public class UpdateTests : Isolated
     {
-        static readonly string Program = Path.Combine(Here, "SteamWebProxy.exe");
         static UpdateRelease Release(string version, long bytes, string sha256) => new UpdateRelease { product = "SteamWebProxy", version = version, bytes = bytes, sha256 = sha256, setupUrl = "https://updates.example/downloads/desktop/steam-web-proxy/" + version + "/SteamWebProxy-Setup-" + version + ".exe" };
 
         [Theory]
