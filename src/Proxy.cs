@@ -91,8 +91,7 @@ namespace SteamWebProxy
         static string Value(Node node, string key) { var field = Field(node, key); return field == null ? null : field.Value; }
         public static string ChangeMode(string text, string autoLoginUser, bool offline)
         {
-            int end;
-            var nodes = new Reader(text).Read(false, out end);
+            var nodes = new Reader(text).Read(false, out _);
             var users = nodes.Where(n => string.Equals(n.Key, "users", StringComparison.OrdinalIgnoreCase)).ToArray();
             // A missing or non-block users entry means no saved login exists, so nothing is
             // edited.
