@@ -150,14 +150,14 @@ namespace SteamWebProxy
             string auto = null;
             using (var key = Registry.CurrentUser.OpenSubKey("Software\\Valve\\Steam"))
                 if (key != null) auto = key.GetValue("AutoLoginUser") as string;
-            var first = File.ReadAllBytes(file);
+            var original = File.ReadAllBytes(file);
             // 239, 187, 191 is the UTF-8 byte order mark; it is skipped when decoding and written
             // back in the same form.
-            bool bom = first.Length >= 3 && first[0] == 239 && first[1] == 187 && first[2] == 191;
+            bool bom = original.Length >= 3 && original[0] == 239 && original[1] == 187 && original[2] == 191;
             // The throwing decoder rejects invalid UTF-8 instead of silently replacing bytes and
             // corrupting the file on write.
             var strict = new UTF8Encoding(false, true);
-            string text = strict.GetString(first, bom ? 3 : 0, first.Length - (bom ? 3 : 0));
+            string text = strict.GetString(original, bom ? 3 : 0, original.Length - (bom ? 3 : 0));
             string replacement = ChangeMode(text, auto, offline);
             string backup = null, temporary = file + ".swproxy-" + Guid.NewGuid().ToString("N") + ".tmp";
             try
@@ -168,7 +168,7 @@ namespace SteamWebProxy
                     // Re-checks after the temporary file is written: if the client started or the
                     // file changed since it was read, the stale replacement is dropped instead of
                     // overwriting newer data.
-                    if (IsRunning() || !File.ReadAllBytes(file).SequenceEqual(first)) throw new Exception("Steam 配置发生变化，已取消本次切换，请重试。");
+                    if (IsRunning() || !File.ReadAllBytes(file).SequenceEqual(original)) throw new Exception("Steam 配置发生变化，已取消本次切换，请重试。");
                     backup = file + ".swproxy-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss") + "-" + Guid.NewGuid().ToString("N") + ".bak";
                     // File.Replace swaps in the new content and keeps the old file as a uniquely
                     // named backup, so two runs in the same second never share a backup name.
