@@ -147,9 +147,9 @@ namespace SteamWebProxy
             if (IsRunning()) throw new Exception("请先正常退出 Steam，再切换启动模式。");
             string file = Path.Combine(Path.GetDirectoryName(exe), "config", "loginusers.vdf");
             if (!File.Exists(file)) throw new Exception("没有保存的登录，请先在线登录 Steam 一次。");
-            string auto = null;
+            string autoLoginUser = null;
             using (var key = Registry.CurrentUser.OpenSubKey("Software\\Valve\\Steam"))
-                if (key != null) auto = key.GetValue("AutoLoginUser") as string;
+                if (key != null) autoLoginUser = key.GetValue("AutoLoginUser") as string;
             var original = File.ReadAllBytes(file);
             // 239, 187, 191 is the UTF-8 byte order mark; it is skipped when decoding and written
             // back in the same form.
@@ -158,7 +158,7 @@ namespace SteamWebProxy
             // corrupting the file on write.
             var strict = new UTF8Encoding(false, true);
             string text = strict.GetString(original, bom ? 3 : 0, original.Length - (bom ? 3 : 0));
-            string replacement = ChangeMode(text, auto, offline);
+            string replacement = ChangeMode(text, autoLoginUser, offline);
             string backup = null, temporary = file + ".swproxy-" + Guid.NewGuid().ToString("N") + ".tmp";
             try
             {
